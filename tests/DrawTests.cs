@@ -112,7 +112,7 @@ namespace QuickDraw.Tests {
         [InlineData(0, false, 0.055f, 0f, false)]
         [InlineData(1, false, 0.0595f, 0f, true)]
         [InlineData(1, false, 0.0605f, 0f, false)]
-        [InlineData(1, true, 0.055f, 0.055f, true)]
+        [InlineData(1, true, 0.055f, 0.105f, true)]
         [InlineData(1, true, 0.0605f, 0f, false)]
         public void ExtraReachMeasuresFromTheScaledSlotEdge(int reach, bool box, float x, float y, bool drawn) {
             Set("Extra reach (cm)", reach);
@@ -181,7 +181,9 @@ namespace QuickDraw.Tests {
             GM.CurrentSceneSettings.AreQuickbeltSlotsEnabled = blocked != "quickbelt off";
             hand.CurrentInteractable = blocked == "hand full" ? new FVRPhysicalObject() : null;
             Slot(0f, item);
-            Assert.NotSame(item, Frame(0f, 1f));
+            // Disabled reads the grip. A draw would mute the trigger, even one the full hand can't take.
+            Frame(0.055f, 1f, blocked == "disabled");
+            Assert.True(hand.Input.TriggerPressed);
         }
 
         [Theory]
@@ -210,8 +212,6 @@ namespace QuickDraw.Tests {
             Slot(0f, new FVRPhysicalObject());
             var second = Slot(0.3f, item);
             Frame(0f, grip: true);
-            // The drawn item leaves the hand while the grip is still held.
-            hand.CurrentInteractable = null;
             Frame(0.3f, grip: true);
             Assert.Same(item, second.CurObject);
         }
