@@ -31,9 +31,11 @@ void Read(string[] words) {
     switch (words[0]) {
         case "controls":
             var options = Flags(words, 2, "Touchpad", "Trigger", "streamlined");
+            var streamlined = options.Remove("streamlined");
+            var hold = Enum.Parse<ControlOptions.GripButtonToHoldOverrideMode>(options.SingleOrDefault() ?? "None");
             hand.CMode = Enum.Parse<ControlMode>(words[1]);
-            hand.IsInStreamlinedMode = options.Remove("streamlined");
-            GM.Options.ControlOptions.GripButtonToHoldOverride = Enum.Parse<ControlOptions.GripButtonToHoldOverrideMode>(options.SingleOrDefault() ?? "None");
+            hand.IsInStreamlinedMode = streamlined;
+            GM.Options.ControlOptions.GripButtonToHoldOverride = hold;
             break;
         case "quickbelt":
             GM.CurrentSceneSettings.AreQuickbeltSlotsEnabled = words[1] == "on" || (words[1] == "off" ? false : throw new FormatException());
