@@ -229,8 +229,6 @@ namespace QuickDraw {
                     // the same slot as the dirty hover and passes the filter; otherwise return and
                     // leave the input as it is.
                     if (input.IsGrabDown && hover != null && hover.CurObject != null) {
-                        // Only the exact slot vanilla would draw from.
-
                         if (!(hover == hand.CurrentHoveredQuickbeltSlotDirty && CanDraw(hover))) {
                             return;
                         }
@@ -287,7 +285,7 @@ namespace QuickDraw {
         private static void Scan(System.Collections.Generic.List<FVRQuickBeltSlot> slots, Vector3 finger, Vector3 palm, ref FVRQuickBeltSlot best, ref float bestSq) {
             // A contact from an earlier list ends the search.
             if (best != null && bestSq == 0f) {
-                return; // found an exact contact already
+                return;
             }
             foreach (var slot in slots) {
                 if (slot == null || !slot.IsSelectable || slot.CurObject == null || slot.HoverGeo == null) {
