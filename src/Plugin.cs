@@ -220,7 +220,7 @@ namespace QuickDraw {
                     var onWorld = hover == null && hand.ClosestPossibleInteractable != null
                         && (input.IsGrabDown
                             || (usingTrigger && hand.ClosestPossibleInteractable.IsSimpleInteract));
-                    gesture.Armed = onItem || onWorld ? null : (DrawButton?)draw;
+                    gesture.Armed = onItem || onWorld ? null : draw;
                 }
 
                 if (gesture.Armed == draw) {
